@@ -20,6 +20,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Text.Json.Serialization;
 using System.Data;
+using Group = Administration.Data.Models.Structure.Group;
 
 namespace Administration.Data.Services
 {

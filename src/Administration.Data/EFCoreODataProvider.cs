@@ -1,0 +1,5 @@
+namespace Administration.Data;
+
+public class EFCoreODataProvider
+{
+}

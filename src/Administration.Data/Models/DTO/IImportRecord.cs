@@ -1,0 +1,6 @@
+namespace Administration.Data.Models.DTO;
+
+public interface IImportRecord
+{
+    string GetOrganisationReference();
+}

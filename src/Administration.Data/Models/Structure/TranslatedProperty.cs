@@ -1,0 +1,5 @@
+namespace Administration.Data.Models.Structure;
+
+public class TranslatedProperty : Dictionary<string, string>
+{
+}

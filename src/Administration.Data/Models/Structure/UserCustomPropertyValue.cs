@@ -1,0 +1,6 @@
+namespace Administration.Data.Models.Structure;
+
+public class UserCustomPropertyValue : UserCustomProperty
+{
+    public TranslatedProperty Value { get; set; } = new TranslatedProperty();
+}

@@ -1,0 +1,6 @@
+namespace Administration.Data.Utility;
+
+[AttributeUsage(AttributeTargets.Property)]
+public class ExcelIgnoreAttribute : Attribute
+{
+}
