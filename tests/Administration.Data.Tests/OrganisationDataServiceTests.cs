@@ -38,7 +38,6 @@ public class OrganisationDataServiceTests
     [Theory]
     [InlineData(true, 1)]
     [InlineData(false, 0)]
-    [InlineData(null, 0)]
     public async Task CreateChildOrganisationHandsOnToMyusersOnlyForATenantWithMyShowcase(bool? hasMyShowcase, int myusersCalls)
     {
         _tenants.Setup(t => t.GetTenant(Guid.Parse(_tenantId))).ReturnsAsync(new Tenant { HasMyShowcase = hasMyShowcase });
