@@ -1,70 +1,79 @@
 using Administration.Data;
+using Administration.Data.Contracts;
 using Administration.Data.Models.DTO;
 using Administration.Data.Models.Options;
 using Administration.Data.Providers;
 using Administration.Data.Services;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using Microsoft.Extensions.Options;
 using Synemex.Security.B2C;
+using Synemex.Security.B2C.Contracts;
 using System.Text;
 using System.Text.Json;
 
-// Creates the data layer on the databases named in appsettings.json (or environment variables), then, for one tenant and
-// organisation: writes the user import template and the export of its users, validates that export back and imports it.
+// Wires the data layer as the back end's API does and, for one tenant and organisation, writes the user and group import
+// templates, validates and imports the sheets it is given, and exports the organisation's users and groups.
 Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
-var configuration = new ConfigurationBuilder()
-    .SetBasePath(AppContext.BaseDirectory)
-    .AddJsonFile("appsettings.json")
-    .AddEnvironmentVariables()
-    .Build();
+var configuration = new ConfigurationBuilder().AddEnvironmentVariables().AddCommandLine(args).Build();
 var tenantId = configuration["TenantId"];
 var organisationId = configuration["OrganisationId"];
-
-var settings = Options.Create(new ConfiguredAppSettings
+if (configuration.GetConnectionString("Administration") == null || configuration["AppConfigLabel"] == null || tenantId == null || organisationId == null)
 {
-    AppConfigLabel = configuration["AppConfigLabel"],
-    AdministrationConnectionString = configuration.GetConnectionString("Administration")
-});
-var json = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
-using var loggerFactory = LoggerFactory.Create(logging => logging.AddConsole());
+    Console.Error.WriteLine("Usage: --ConnectionStrings:Administration <connection string> --AppConfigLabel <label> --TenantId <id> --OrganisationId <id> [--UserSheet <file>] [--GroupSheet <file>]");
+    return 2;
+}
 
-var connectionProvider = new NoHierachyRLSConnectionProvider(settings, json);
-var applicationSettings = new ApplicationSettingsProvider(configuration);
-var tenants = new TenantDataService(connectionProvider);
-var roles = new RoleDataService(connectionProvider);
-var groupTypes = new GroupTypeDataService(connectionProvider, json, loggerFactory.CreateLogger<GroupTypeDataService>(), connectionProvider);
-var myusers = new MyusersUserDataService(applicationSettings, loggerFactory.CreateLogger<MyusersUserDataService>(), settings, roles, groupTypes);
-var organisations = new OrganisationDataService(connectionProvider, connectionProvider, json, loggerFactory.CreateLogger<OrganisationDataService>(),
-    new MyprogressUserDataService(applicationSettings, loggerFactory.CreateLogger<MyprogressUserDataService>(), settings),
-    new ReportingDataService(applicationSettings, loggerFactory.CreateLogger<ReportingDataService>(), settings, json), myusers, tenants);
-var importExport = new ImportExportService(connectionProvider, json, organisations, groupTypes,
-    new GroupDataService(connectionProvider, json, loggerFactory.CreateLogger<GroupDataService>(), myusers, tenants),
-    new UserDataService(connectionProvider, json, loggerFactory.CreateLogger<UserDataService>(), myusers, tenants),
-    roles, tenants, new UserStatusDataService(connectionProvider), new CustomPropertyService(connectionProvider),
-    new EFCoreODataProvider(), loggerFactory.CreateLogger<ImportExportService>());
+var services = new ServiceCollection()
+    .AddLogging(logging => logging.AddConsole())
+    .AddSingleton<IConfiguration>(configuration)
+    .AddSingleton(new JsonSerializerOptions { PropertyNameCaseInsensitive = true })
+    .Configure<ConfiguredAppSettings>(settings =>
+    {
+        settings.AppConfigLabel = configuration["AppConfigLabel"];
+        settings.AdministrationConnectionString = configuration.GetConnectionString("Administration");
+    })
+    .AddSingleton<NoHierachyRLSConnectionProvider>()
+    .AddSingleton<IConnectionProvider>(provider => provider.GetRequiredService<NoHierachyRLSConnectionProvider>())
+    .AddSingleton<IApplicationSettingsProvider, ApplicationSettingsProvider>()
+    .AddSingleton<EFCoreODataProvider>()
+    .AddScoped<ITenantDataService, TenantDataService>()
+    .AddScoped<IRoleDataService, RoleDataService>()
+    .AddScoped<IUserStatusDataService, UserStatusDataService>()
+    .AddScoped<ICustomPropertyService, CustomPropertyService>()
+    .AddScoped<IGroupTypeDataService, GroupTypeDataService>()
+    .AddScoped<IMyusersUserDataService, MyusersUserDataService>()
+    .AddScoped<IMyprogressUserDataService, MyprogressUserDataService>()
+    .AddScoped<IReportingDataService, ReportingDataService>()
+    .AddScoped<IOrganisationDataService, OrganisationDataService>()
+    .AddScoped<IUserDataService, UserDataService>()
+    .AddScoped<IGroupDataService, GroupDataService>()
+    .AddScoped<IImportExportService, ImportExportService>();
+
+using var provider = services.BuildServiceProvider();
+using var scope = provider.CreateScope();
+var importExport = scope.ServiceProvider.GetRequiredService<IImportExportService>();
 
 try
 {
     await File.WriteAllBytesAsync("UserImportTemplate.xlsx", await importExport.GenerateImportTemplate<UserRecord>(tenantId, organisationId));
-    var export = await importExport.ExportRecords<UserRecord>(Guid.Parse(tenantId), Guid.Parse(organisationId), false);
-    await File.WriteAllBytesAsync("Users.xlsx", export);
-    Console.WriteLine("Wrote UserImportTemplate.xlsx and Users.xlsx");
+    await File.WriteAllBytesAsync("GroupImportTemplate.xlsx", await importExport.GenerateImportTemplate<GroupRecord>(tenantId, organisationId));
+    Console.WriteLine("Wrote UserImportTemplate.xlsx and GroupImportTemplate.xlsx");
 
-    var validated = await importExport.ValidateImportRecordsFromStream<UserRecord>(new MemoryStream(export), tenantId, organisationId);
-    foreach (var message in validated.SelectMany(v => v.Messages))
+    if (configuration["UserSheet"] is string userSheet)
     {
-        Console.WriteLine($"{message.MessageType}: {message.Message}");
+        await ValidateAndImport<UserRecord>(userSheet);
+    }
+    if (configuration["GroupSheet"] is string groupSheet)
+    {
+        await ValidateAndImport<GroupRecord>(groupSheet);
     }
 
-    var valid = validated.Where(v => v.ImportObject != null && v.Messages.All(m => m.MessageType != "Error")).Select(v => v.ImportObject).ToList();
-    var imported = await importExport.ImportRecords(valid, tenantId, authToken: null);
-    foreach (var message in imported.Messages)
-    {
-        Console.WriteLine($"{message.MessageType}: {message.Message}");
-    }
+    await File.WriteAllBytesAsync("Users.xlsx", await importExport.ExportRecords<UserRecord>(Guid.Parse(tenantId), Guid.Parse(organisationId), false));
+    await File.WriteAllBytesAsync("Groups.xlsx", await importExport.ExportRecords<GroupRecord>(Guid.Parse(tenantId), Guid.Parse(organisationId), false));
+    Console.WriteLine("Wrote Users.xlsx and Groups.xlsx");
 }
 catch (SqlException e)
 {
@@ -73,3 +82,21 @@ catch (SqlException e)
 }
 
 return 0;
+
+async Task ValidateAndImport<T>(string sheet) where T : IImportRecord, new()
+{
+    await using var stream = File.OpenRead(sheet);
+    var validated = await importExport.ValidateImportRecordsFromStream<T>(stream, tenantId, organisationId);
+    foreach (var message in validated.SelectMany(v => v.Messages))
+    {
+        Console.WriteLine($"{sheet}: {message.MessageType}: {message.Message}");
+    }
+
+    var valid = validated.Where(v => v.ImportObject != null && v.Messages.All(m => m.MessageType != "Error")).Select(v => v.ImportObject).ToList();
+    var imported = await importExport.ImportRecords(valid, tenantId, authToken: null);
+    Console.WriteLine($"{sheet}: imported {imported.ImportedObjects.Count} of {validated.Count} rows");
+    foreach (var message in imported.Messages)
+    {
+        Console.WriteLine($"{sheet}: {message.MessageType}: {message.Message}");
+    }
+}
