@@ -225,7 +225,7 @@ namespace Administration.Data.Services
 ";
 
             using var myUsersConnection = new System.Data.SqlClient.SqlConnection(myUsersConnectionString);
-            await myUsersConnection.ExecuteReaderAsync(sqlR, new
+            var result = await myUsersConnection.ExecuteScalarAsync<string>(sqlR, new
             {
                 organisationId,
                 name = nameValue,
@@ -237,6 +237,7 @@ namespace Administration.Data.Services
                 createdBy,
                 orgType
             });
+            if (result != "Success") throw new Exception(result);
         }
 
         private async Task UpdateOrgOrGroup(Guid organisationId, Organisation model, string tenantId, int type)
@@ -282,7 +283,7 @@ namespace Administration.Data.Services
                 ";
 
             using var myUsersConnection = new System.Data.SqlClient.SqlConnection(myUsersConnectionString);
-            await myUsersConnection.ExecuteReaderAsync(sqlR, new
+            var result = await myUsersConnection.ExecuteScalarAsync<string>(sqlR, new
             {
                 organisationId,
                 name = nameValue,
@@ -291,6 +292,7 @@ namespace Administration.Data.Services
                 systemId = model.SystemId,
                 type
             });
+            if (result != "Success") throw new Exception(result);
         }
 
         public async Task DeleteOrgOrGroup(Guid id, string tenantId)
@@ -310,11 +312,11 @@ namespace Administration.Data.Services
 
                     UPDATE ef_organisationUser
 	                SET DeletedOn = GETDATE(), DeletedBy = '00000000-0000-0000-0000-000000000000'
-	                WHERE organisationId = @id
+	                WHERE organisationId = @id AND EXISTS (SELECT 1 FROM ef_organisation WHERE id = @id AND RootId = @tenantId)
 
                     UPDATE ef_OrganisationAdministrator
 	                SET DeletedOn = GETDATE(), DeletedBy = '00000000-0000-0000-0000-000000000000'
-	                WHERE organisationId = @id
+	                WHERE organisationId = @id AND EXISTS (SELECT 1 FROM ef_organisation WHERE id = @id AND RootId = @tenantId)
             
 	                UPDATE ef_organisation 
 	                SET DeletedOn = GETDATE(), DeletedBy = '00000000-0000-0000-0000-000000000000'
@@ -336,11 +338,12 @@ namespace Administration.Data.Services
 
                 ";
                 using var myUsersConnection = new System.Data.SqlClient.SqlConnection(myUsersConnectionString);
-                await myUsersConnection.ExecuteReaderAsync(sqlR, new
+                var result = await myUsersConnection.ExecuteScalarAsync<string>(sqlR, new
                 {
                     id,
                     tenantId
                 });
+                if (result != "Success") throw new Exception(result);
             }
             catch (Exception e)
             {
@@ -519,6 +522,8 @@ namespace Administration.Data.Services
                     SET @Result = ERROR_MESSAGE()
                 END CATCH
 
+                IF @Result <> 'Success' THROW 50000, @Result, 1;
+
 	                --RETURN THE ORGS THE USER HAS BEEN DELETED FROM
 	                --all orgs deleted for the user
 	                INSERT INTO @deletedOrgs
@@ -610,12 +615,13 @@ namespace Administration.Data.Services
 
                 using (var connectionMyRoles = new System.Data.SqlClient.SqlConnection(connStringMyroles))
                 {
-                    await connectionMyRoles.ExecuteReaderAsync(sqlR2, new
+                    var result = await connectionMyRoles.ExecuteScalarAsync<string>(sqlR2, new
                     {
                         userId,
                         organisationIds = CreateDataTable(orgsDeleted).AsTableValuedParameter("TVP_OrganisationId"),
                         deletedBy
                     });
+                    if (result != "Success") throw new Exception(result);
                 }
                 
             }
@@ -709,7 +715,7 @@ namespace Administration.Data.Services
 
                 if (role != null)
                 {
-                    await AddUserRoleAllocationRecordByRoleId(userId, new Guid(organisationId), new Guid(role.Reference), userId, tenantId, connStringMyroles);
+                    await AddUserRoleAllocationRecordByRoleId(userId, new Guid(organisationId), role.RoleId, userId, tenantId, connStringMyroles);
                 }
             }
 
@@ -726,7 +732,7 @@ namespace Administration.Data.Services
 
                     if (role != null)
                     {
-                        await AddUserRoleAllocationRecordByRoleId(userId, group.GroupId, new Guid(role.Reference), userId, tenantId, connStringMyroles);
+                        await AddUserRoleAllocationRecordByRoleId(userId, group.GroupId, role.RoleId, userId, tenantId, connStringMyroles);
                     }
                 }
             }
