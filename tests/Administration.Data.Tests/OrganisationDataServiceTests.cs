@@ -51,14 +51,30 @@ public class OrganisationDataServiceTests
     }
 
     [Fact]
-    public async Task CreateChildOrganisationSurvivesAFailingHandOn()
+    public async Task CreateChildOrganisationSurvivesFailingHandOnsAndTriesEachOne()
     {
         _tenants.Setup(t => t.GetTenant(It.IsAny<Guid>())).ReturnsAsync(new Tenant { HasMyShowcase = true });
+        _myprogress.Setup(m => m.CreateOrganisation(It.IsAny<Guid>(), It.IsAny<Guid>(), It.IsAny<Organisation>(), It.IsAny<string>()))
+            .ThrowsAsync(new InvalidOperationException("myprogress is down"));
         _myusers.Setup(m => m.CreateOrganisation(It.IsAny<Guid>(), It.IsAny<Guid>(), It.IsAny<string>(), It.IsAny<string>(), It.IsAny<Organisation>(), It.IsAny<string>()))
             .ThrowsAsync(new InvalidOperationException("myusers is down"));
 
         Assert.Same(_created, await _service.CreateChildOrganisation(_parentId, new Organisation(), _tenantId, "creator"));
+        _myusers.Verify(m => m.CreateOrganisation(_organisationId, _parentId, _tenantId, "creator", _created, _tenantId));
         _reporting.Verify(r => r.CreateChildOrganisation(_parentId, _created, _tenantId));
+    }
+
+    [Fact]
+    public async Task DeleteOrganisationByIdTriesEachHandOnWhenOneFails()
+    {
+        _tenants.Setup(t => t.GetTenant(Guid.Parse(_tenantId))).ReturnsAsync(new Tenant { HasMyShowcase = true });
+        _myprogress.Setup(m => m.DeleteOrganisationGroup(_organisationId, _tenantId)).ThrowsAsync(new InvalidOperationException("myprogress is down"));
+
+        await _service.DeleteOrganisationById(_organisationId, _tenantId);
+
+        _connectionProvider.Verify(c => c.ExecuteNonQueryStoredProcedureAsync("sp_OrganisationDelete", It.IsAny<SqlParameter[]>()));
+        _myusers.Verify(m => m.DeleteOrgOrGroup(_organisationId, _tenantId));
+        _reporting.Verify(r => r.DeleteOrganisationById(_organisationId, _tenantId));
     }
 
     [Fact]

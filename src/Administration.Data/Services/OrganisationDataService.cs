@@ -57,23 +57,32 @@ public class OrganisationDataService : IOrganisationDataService
             try
             {
                 await _myprogressUserDataService.CreateOrganisation(orgId.Value, parentId, model, tenantId);
+            }
+            catch (Exception e)
+            {
+                _logger.LogError(e, $"error creating myprogress org {orgId}");
+            }
 
+            try
+            {
                 var tenant = await _tenantDataService.GetTenant(new Guid(tenantId));
                 if (tenant != null && tenant.HasMyShowcase == true)
                 {
                     await _myusersUserDataService.CreateOrganisation(orgId.Value, parentId, tenantId, userId, model, tenantId);
                 }
             }
-            catch
+            catch (Exception e)
             {
+                _logger.LogError(e, $"error creating myusers org {orgId}");
             }
 
             try
             {
                 await _repoReportingDataService.CreateChildOrganisation(parentId, model, tenantId);
             }
-            catch
+            catch (Exception e)
             {
+                _logger.LogError(e, $"error creating reporting org {orgId}");
             }
 
             return model;
@@ -88,17 +97,33 @@ public class OrganisationDataService : IOrganisationDataService
         try
         {
             await _myprogressUserDataService.DeleteOrganisationGroup(id, tenantId);
+        }
+        catch (Exception e)
+        {
+            _logger.LogError(e, $"error deleting myprogress org {id}");
+        }
 
+        try
+        {
             var tenant = await _tenantDataService.GetTenant(new Guid(tenantId));
 
             if (tenant != null && tenant.HasMyShowcase == true)
             {
                 await _myusersUserDataService.DeleteOrgOrGroup(id, tenantId);
             }
+        }
+        catch (Exception e)
+        {
+            _logger.LogError(e, $"error deleting myusers org {id}");
+        }
+
+        try
+        {
             await _repoReportingDataService.DeleteOrganisationById(id, tenantId);
         }
-        catch
+        catch (Exception e)
         {
+            _logger.LogError(e, $"error deleting reporting org {id}");
         }
     }
 
@@ -205,7 +230,14 @@ FOR JSON PATH, WITHOUT_ARRAY_WRAPPER
             try
             {
                 await _myprogressUserDataService.UpdateOrganisation(id, model, tenantId);
-                 
+            }
+            catch (Exception e)
+            {
+                _logger.LogError(e, $"error updating myprogress org {id}");
+            }
+
+            try
+            {
                 var tenant = await _tenantDataService.GetTenant(new Guid(tenantId));
 
                 if(tenant != null && tenant.HasMyShowcase == true)
@@ -213,8 +245,9 @@ FOR JSON PATH, WITHOUT_ARRAY_WRAPPER
                     await _myusersUserDataService.UpdateOrganisation(id, model, tenantId);
                 }
             }
-            catch
+            catch (Exception e)
             {
+                _logger.LogError(e, $"error updating myusers org {id}");
             }
             var updatedOrganisation = await GetOrganisationByIdAsync(id);
 
