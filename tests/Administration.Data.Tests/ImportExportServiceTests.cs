@@ -55,7 +55,8 @@ public class ImportExportServiceTests
         _organisations.Setup(o => o.GetOrganisationByIdAsync(It.IsAny<Guid>())).ReturnsAsync(_organisation);
         _organisations.Setup(o => o.GetOrganisationsByReferencesAsync(It.IsAny<List<string>>()))
             .ReturnsAsync(new Dictionary<string, Organisation> { ["ORG1"] = _organisation });
-        _roles.Setup(r => r.GetAllRoles()).ReturnsAsync([_learner, _manager]);
+        _roles.Setup(r => r.GetRolesByReferences(It.IsAny<List<string>>(), OrganisationId)).ReturnsAsync([_learner, _manager]);
+        _roles.Setup(r => r.GetAllRoles()).ReturnsAsync([_learner, _manager, new Role { RoleId = Guid.NewGuid(), Reference = "Owner" }]);
         _groups.Setup(g => g.GetGroupsByReferencesAsync(It.IsAny<List<string>>())).ReturnsAsync(new Dictionary<string, Group> { ["G1"] = _group });
         _users.Setup(u => u.GetUsersByIdentifiers(It.IsAny<List<string>>()))
             .ReturnsAsync(new Dictionary<string, User> { ["bob@example.com"] = new User { UserId = Guid.NewGuid(), Email = "bob@example.com" } });
@@ -140,14 +141,14 @@ public class ImportExportServiceTests
     [Fact]
     public async Task UserTemplateFilledWithTwoRowsValidatesIntoTwoRecords()
     {
-        var results = await Validate<UserRecord>(null, UserRow(), UserRow("Email", "bob@example.com"));
+        var results = await Validate<UserRecord>(null, UserRow("Department(nl)", "Verkoop"), UserRow("Email", "bob@example.com"));
 
         Assert.Equal(2, results.Count);
         var ann = results[0].ImportObject;
         Assert.Empty(results[0].Messages);
         Assert.Equal(("Ann", _organisation.OrganisationId, _learner.RoleId, _active.UserStatusId), (ann.FirstName["en"], ann.OrganisationId, ann.RoleId, ann.UserStatusId));
         Assert.Null(ann.GroupRoleIdDictionary[_group]);
-        Assert.Equal("Sales", Assert.Single(ann.CustomProperties).Value["en"]);
+        Assert.Equal(["Sales", "Verkoop"], Assert.Single(ann.CustomProperties).Value.Values);
         Assert.Equal(["Information: Email: A user with this email exists. This will update the existing user."], Messages(results[1]));
         Assert.NotNull(results[1].ImportObject.User);
     }

@@ -145,7 +145,7 @@ namespace Administration.Data.Services
                 return validationResults;
             }
 
-            validationResults.AddRange(await ValidateImportRecords(records, languages, customProperties, userStatuses));
+            validationResults.AddRange(await ValidateImportRecords(records, languages, customProperties, userStatuses, organisationId));
 
             return validationResults;
         }
@@ -804,7 +804,8 @@ namespace Administration.Data.Services
                                                         IEnumerable<T> records,
                                                         List<LocalizationModel> languages,
                                                         List<UserCustomProperty> customProperties,
-                                                        List<UserStatus> userStatuses
+                                                        List<UserStatus> userStatuses,
+                                                        string organisationId
                                                     ) where T : IImportRecord
         {
             var organisationReferences = records
@@ -819,7 +820,18 @@ namespace Administration.Data.Services
                     .GetOrganisationsByReferencesAsync(organisationReferences);
             }
 
-            var rolesInOrg = await _roleDataService.GetAllRoles();
+            var roleReferences = records.OfType<UserRecord>()
+                        .Select(u => u.MainRole)
+                        .Concat(records.OfType<UserRecord>().SelectMany(u => u.GroupRoleDictionary.Values))
+                        .Where(reference => !string.IsNullOrWhiteSpace(reference))
+                        .Select(reference => reference.Trim())
+                        .Distinct()
+                        .ToList();
+            var rolesInOrg = new List<Role>();
+            if (organisationId != null)
+            {
+                rolesInOrg = await _roleDataService.GetRolesByReferences(roleReferences, organisationId);
+            }
 
             var groupReferences = records.OfType<UserRecord>()
                         .SelectMany(u => u.GroupRoleDictionary.Keys)
@@ -1313,7 +1325,7 @@ namespace Administration.Data.Services
                         object value = dataRow[columnName];
                         if (value != null && value != DBNull.Value)
                         {
-                            var userCustomPropertyValue = new UserCustomPropertyValue() {
+                            var userCustomPropertyValue = customPropertyValues.FirstOrDefault(v => v.CustomPropertyId == propertyValue.CustomPropertyId) ?? new UserCustomPropertyValue() {
                                 CustomPropertyId= propertyValue.CustomPropertyId,
                                 RoleId = propertyValue.RoleId,
                                 UserEditable = propertyValue.UserEditable,
@@ -1330,7 +1342,10 @@ namespace Administration.Data.Services
                             };
 
                             userCustomPropertyValue.Value[language.Name] = value.ToString();
-                            customPropertyValues.Add(userCustomPropertyValue);
+                            if (!customPropertyValues.Contains(userCustomPropertyValue))
+                            {
+                                customPropertyValues.Add(userCustomPropertyValue);
+                            }
                         }
                     }
                 }
