@@ -167,9 +167,9 @@ namespace Administration.Data.Services
 
                         if (createResult != null)
                         {
-                            var successMesage = new ImportReturnMessage { MessageType = "Success", Message = createResult.FirstName[defaultLanguage.Name] + ' ' + createResult.LastName[defaultLanguage.Name] + " successfully imported" };
+                            var successMessage = new ImportReturnMessage { MessageType = "Success", Message = createResult.FirstName[defaultLanguage.Name] + ' ' + createResult.LastName[defaultLanguage.Name] + " successfully imported" };
                             importResult.ImportedObjects.Add(createResult);
-                            importResult.Messages.Add(successMesage);
+                            importResult.Messages.Add(successMessage);
                         }
                         else
                         {
@@ -184,9 +184,9 @@ namespace Administration.Data.Services
 
                         if (createResult != null)
                         {
-                            var successMesage = new ImportReturnMessage { MessageType = "Success", Message = createResult.Name[defaultLanguage.Name] + " successfully imported" };
+                            var successMessage = new ImportReturnMessage { MessageType = "Success", Message = createResult.Name[defaultLanguage.Name] + " successfully imported" };
                             importResult.ImportedObjects.Add(createResult);
-                            importResult.Messages.Add(successMesage);
+                            importResult.Messages.Add(successMessage);
                         }
                         else
                         {
@@ -292,15 +292,15 @@ namespace Administration.Data.Services
                         }
                         else if(property.Name == "GroupRoleDictionary")
                         {
-                            var groupRoleCounts = records
+                            var groupRoleDictionaries = records
                             .Select(record => property.GetValue(record) as Dictionary<string, string>)
                             .Where(dict => dict != null);
 
-                            if (groupRoleCounts.Any())
+                            if (groupRoleDictionaries.Any())
                             {
-                                var grouproleCount = groupRoleCounts.Select(dict => dict.Count).DefaultIfEmpty(0).Max();
+                                var groupRoleCount = groupRoleDictionaries.Select(dict => dict.Count).DefaultIfEmpty(0).Max();
 
-                                for (int i = 1; i <= grouproleCount; i++)
+                                for (int i = 1; i <= groupRoleCount; i++)
                                 {
                                     worksheet.Cell(1, columnIndex).Value = $"GroupReference{i}";
                                     columnIndex++;
@@ -349,8 +349,7 @@ namespace Administration.Data.Services
 
                                     foreach (var language in languages)
                                     {
-                                        var langKeyValue = language.Name;
-                                        worksheet.Cell(rowIndex, columnIndex).Value = customPropertyValue != null && customPropertyValue.Value != null && customPropertyValue.Value.ContainsKey(langKeyValue) ? customPropertyValue.Value[langKeyValue] : string.Empty;
+                                        worksheet.Cell(rowIndex, columnIndex).Value = customPropertyValue != null && customPropertyValue.Value != null && customPropertyValue.Value.ContainsKey(language.Name) ? customPropertyValue.Value[language.Name] : string.Empty;
                                         columnIndex++;
                                     }
                                 }
@@ -358,9 +357,9 @@ namespace Administration.Data.Services
                             else if (property.PropertyType == typeof(List<UserExternalAuthentication>) && externalAuthentications != null)
                             {
                                 var externalAuthenticationValues = value as List<UserExternalAuthentication> ?? new List<UserExternalAuthentication>();
-                                foreach (var externalAuthetication in externalAuthentications.Where(ea => !ea.Default))
+                                foreach (var externalAuthentication in externalAuthentications.Where(ea => !ea.Default))
                                 {
-                                    var externalAuthenticationValue = externalAuthenticationValues.FirstOrDefault(p => p.TechnicalProfileId == externalAuthetication.TechnicalProfileId);
+                                    var externalAuthenticationValue = externalAuthenticationValues.FirstOrDefault(p => p.TechnicalProfileId == externalAuthentication.TechnicalProfileId);
                                     worksheet.Cell(rowIndex, columnIndex).Value = externalAuthenticationValue != null && externalAuthenticationValue.SSOIdentifier != null ? externalAuthenticationValue.SSOIdentifier : string.Empty;
                                     columnIndex++;
                                 }
@@ -371,13 +370,11 @@ namespace Administration.Data.Services
 
                                 if (dict != null)
                                 {
-                                    var groupRoleColumns = dict.Select((value, index) => new { value, index });
-
-                                    foreach (var item in groupRoleColumns)
+                                    foreach (var item in dict)
                                     {
-                                        worksheet.Cell(rowIndex, columnIndex).Value = item.value.Key;
+                                        worksheet.Cell(rowIndex, columnIndex).Value = item.Key;
                                         columnIndex++;
-                                        worksheet.Cell(rowIndex, columnIndex).Value = item.value.Value;
+                                        worksheet.Cell(rowIndex, columnIndex).Value = item.Value;
                                         columnIndex++;
                                     }
                                 }
@@ -579,7 +576,7 @@ namespace Administration.Data.Services
             {
                 var lookedUpOrganisationId =  await _organisationDataService.GetOrganisationIdByReferenceAsync(groupIntegrationModel.OrgReference);
 
-                if (lookedUpOrganisationId.HasValue && lookedUpOrganisationId.HasValue && (Guid)lookedUpOrganisationId != Guid.Empty)
+                if (lookedUpOrganisationId.HasValue && lookedUpOrganisationId != Guid.Empty)
                 {
                    groupIntegrationModel.OrganisationId = (Guid)lookedUpOrganisationId;
                     _logger.LogInformation($"ImportIntegrationOrganisations: Found organisation with id {lookedUpOrganisationId} for group {groupIntegrationModel.GroupIdentifier}");
@@ -594,22 +591,22 @@ namespace Administration.Data.Services
                 {
                     var lookedUpGroupId = await _groupDataService.GetGroupIdByReferenceAsync(groupIntegrationModel.GroupIdentifier);
 
-                    if (lookedUpGroupId.HasValue && lookedUpGroupId.HasValue && (Guid)lookedUpGroupId != Guid.Empty)
+                    if (lookedUpGroupId.HasValue && lookedUpGroupId != Guid.Empty)
                     {
-                        groupIntegrationModel.GroupId = (Guid)lookedUpGroupId;
+                        groupIntegrationModel.GroupId = lookedUpGroupId;
                         _logger.LogInformation($"ImportIntegrationOrganisations: Group with id {lookedUpGroupId} was found with identifier {groupIntegrationModel.GroupIdentifier}");
                     }
                 }
 
                 if (!string.IsNullOrEmpty(groupIntegrationModel.GroupTypeName))
                 {
-                    var lookedUpGroupTypeId = await _groupTypeDataService.GetGroupTypeByReferenceAndOrg(groupIntegrationModel.GroupTypeName, (Guid)lookedUpOrganisationId);
-                    if (lookedUpGroupTypeId != null)
+                    var lookedUpGroupType = await _groupTypeDataService.GetGroupTypeByReferenceAndOrg(groupIntegrationModel.GroupTypeName, (Guid)lookedUpOrganisationId);
+                    if (lookedUpGroupType != null)
                     {
-                        groupIntegrationModel.GroupTypeId = lookedUpGroupTypeId.GroupTypeId;
-                        var nameEntry = lookedUpGroupTypeId.Name.FirstOrDefault(x => x.Key == defaultLocalizationKey);
+                        groupIntegrationModel.GroupTypeId = lookedUpGroupType.GroupTypeId;
+                        var nameEntry = lookedUpGroupType.Name.FirstOrDefault(x => x.Key == defaultLocalizationKey);
                         groupIntegrationModel.GroupTypeName = nameEntry.Value;
-                        _logger.LogInformation(($"ImportIntegrationOrganisations: Group type named {nameEntry} has been found with groupTypeId {groupIntegrationModel.GroupTypeId}"));
+                        _logger.LogInformation($"ImportIntegrationOrganisations: Group type named {nameEntry} has been found with groupTypeId {groupIntegrationModel.GroupTypeId}");
                     }
                 }
             }
@@ -733,7 +730,7 @@ namespace Administration.Data.Services
             return dict;
         }
 
-        List<string> GetExpectedHeaders<T>(PropertyInfo[] properties, List<LocalizationModel> languages, List<UserCustomProperty>? customProperties, List<UserStatus> userStatuses, List<ExternalAuthentication>? externalAutentications, List<string> actualHeaders)
+        List<string> GetExpectedHeaders<T>(PropertyInfo[] properties, List<LocalizationModel> languages, List<UserCustomProperty>? customProperties, List<UserStatus> userStatuses, List<ExternalAuthentication>? externalAuthentications, List<string> actualHeaders)
         {
             var headers = new List<string>();
 
@@ -760,9 +757,9 @@ namespace Administration.Data.Services
                     }
                     else if (property.PropertyType == typeof(List<UserExternalAuthentication>))
                     {
-                        if (externalAutentications != null)
+                        if (externalAuthentications != null)
                         {
-                            var externalAuthenticationHeaders = externalAutentications
+                            var externalAuthenticationHeaders = externalAuthentications
                                 .Where(ea => !ea.Default);
 
                             foreach (var externalAuthentication in externalAuthenticationHeaders)
@@ -1006,8 +1003,6 @@ namespace Administration.Data.Services
                                                                 ) where T : IImportRecord
         {
 
-            var groupRoleIdDictionary = new Dictionary<Guid, Guid?>();
-
             // 1) Determine if User Exists
             await SetExistingUser(userRecord, existingUsers, validationResult);
 
@@ -1226,7 +1221,7 @@ namespace Administration.Data.Services
             }
         }
 
-        private bool ValidateHeaders<T>(PropertyInfo[] properties, List<LocalizationModel> languages, List<UserCustomProperty> validateCustomProperties, List<string> actualHeaders, List<UserStatus> userStatuses, List<ExternalAuthentication> externalAuhentications, List<ValidationResult<T>> validationResults) where T : IImportRecord
+        private bool ValidateHeaders<T>(PropertyInfo[] properties, List<LocalizationModel> languages, List<UserCustomProperty> validateCustomProperties, List<string> actualHeaders, List<UserStatus> userStatuses, List<ExternalAuthentication> externalAuthentications, List<ValidationResult<T>> validationResults) where T : IImportRecord
         {
 
             if (languages.All(l => !l.Default))
@@ -1243,7 +1238,7 @@ namespace Administration.Data.Services
                 return false;
             }
 
-            var expectedHeaders = GetExpectedHeaders<T>(properties, languages, validateCustomProperties, userStatuses, externalAuhentications, actualHeaders);
+            var expectedHeaders = GetExpectedHeaders<T>(properties, languages, validateCustomProperties, userStatuses, externalAuthentications, actualHeaders);
 
             var missingHeaders = expectedHeaders.Except(actualHeaders).ToList();
 
@@ -1360,10 +1355,10 @@ namespace Administration.Data.Services
 
             foreach (var externalAuthentication in externalAuthentications)
             {
-                var columName = externalAuthentication.Name + " (SSO Identifier)";
-                if (dataRow.Table.Columns.Contains(columName))
+                var columnName = externalAuthentication.Name + " (SSO Identifier)";
+                if (dataRow.Table.Columns.Contains(columnName))
                 {
-                    object value = dataRow[columName];
+                    object value = dataRow[columnName];
                     if (value != null && value != DBNull.Value)
                     {
                         var externalAuthenticationValue = new UserExternalAuthentication()
@@ -1567,7 +1562,7 @@ namespace Administration.Data.Services
             UpdateCustomProperties(existingUser, userImport);
 
             // Handle User External Authentications
-            UpdateExternalAuthetications(existingUser, userImport);
+            UpdateExternalAuthentications(existingUser, userImport);
 
             // Handle Groups (if applicable)
             if (groups != null && groups.Any())
@@ -1620,7 +1615,7 @@ namespace Administration.Data.Services
             }
         }
 
-        private void UpdateExternalAuthetications(User existingUser, UserRecord userImport)
+        private void UpdateExternalAuthentications(User existingUser, UserRecord userImport)
         {
             if (userImport.UserExternalAuthentications == null || !userImport.UserExternalAuthentications.Any())
                 return;
@@ -1655,7 +1650,7 @@ namespace Administration.Data.Services
                     UpdateExistingGroup(importedGroup, groupImport);
                     var updatedGroup = await _groupDataService.UpdateGroup((Guid)groupImport.GroupId, importedGroup, tenantId);
                     return updatedGroup;
-                };
+                }
             }
 
             importedGroup = new Group
