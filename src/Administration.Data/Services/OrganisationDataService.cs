@@ -22,7 +22,7 @@ public class OrganisationDataService : IOrganisationDataService
     private readonly IMyprogressUserDataService _myprogressUserDataService;
     private readonly IMyusersUserDataService _myusersUserDataService;
     private readonly ILogger _logger;
-    private readonly IReportingDataService _repoReportingDataService;
+    private readonly IReportingDataService _reportingDataService;
     private readonly ITenantDataService _tenantDataService;
 
     public OrganisationDataService(
@@ -40,18 +40,18 @@ public class OrganisationDataService : IOrganisationDataService
         _jsonSerializerOptions = jsonSerializerOptions;
         _logger = log;
         _myprogressUserDataService = myprogressUserDataService;
-        _repoReportingDataService = reportingDataService;
+        _reportingDataService = reportingDataService;
         _myusersUserDataService = myusersUserDataService;
         _tenantDataService = tenantDataService;
     }
 
     public async Task<Organisation> CreateChildOrganisation(Guid parentId, Organisation model, string tenantId, string userId)
     {
-        var organisation = JsonSerializer.Serialize(model, _jsonSerializerOptions);
+        var json = JsonSerializer.Serialize(model, _jsonSerializerOptions);
 
-        var orgId = await _connectionProvider.ExecuteScalarStoredProcedureAsync<Guid?>(OrganisationCreateSP, new SqlParameter("parentId", parentId), new SqlParameter("organisation", organisation));
+        var orgId = await _connectionProvider.ExecuteScalarStoredProcedureAsync<Guid?>(OrganisationCreateSP, new SqlParameter("parentId", parentId), new SqlParameter("organisation", json));
 
-        if (orgId != null && orgId.HasValue)
+        if (orgId.HasValue)
         {
             model = await GetOrganisationByIdAsync(orgId.Value);
             try
@@ -78,7 +78,7 @@ public class OrganisationDataService : IOrganisationDataService
 
             try
             {
-                await _repoReportingDataService.CreateChildOrganisation(parentId, model, tenantId);
+                await _reportingDataService.CreateChildOrganisation(parentId, model, tenantId);
             }
             catch (Exception e)
             {
@@ -119,7 +119,7 @@ public class OrganisationDataService : IOrganisationDataService
 
         try
         {
-            await _repoReportingDataService.DeleteOrganisationById(id, tenantId);
+            await _reportingDataService.DeleteOrganisationById(id, tenantId);
         }
         catch (Exception e)
         {
@@ -135,8 +135,7 @@ FOR JSON PATH
 
     public async Task<List<Organisation>> GetOrganisations()
     {
-        var result = await _connectionProvider.ExecuteListQueryAsync<Organisation>(GetOrgs);
-        return result;
+        return await _connectionProvider.ExecuteListQueryAsync<Organisation>(GetOrgs);
     }
 
     private const string GetOrgByOrgId = @"
@@ -148,14 +147,12 @@ FOR JSON PATH, WITHOUT_ARRAY_WRAPPER
 
     public async Task<Organisation> GetOrganisationByIdAsync(Guid id)
     {
-        var result = await _connectionProvider.ExecuteQueryAsync<Organisation>(GetOrgByOrgId, new SqlParameter("organisationId", id));
-        return result;
+        return await _connectionProvider.ExecuteQueryAsync<Organisation>(GetOrgByOrgId, new SqlParameter("organisationId", id));
     }
 
     public async Task<Organisation> GetOrganisationByIdAsyncNonHierarchy(Guid id)
     {
-        var result = await _noHierachyConnectionProvider.ExecuteQueryAsync<Organisation>(GetOrgByOrgId, new SqlParameter("organisationId", id));
-        return result;
+        return await _noHierachyConnectionProvider.ExecuteQueryAsync<Organisation>(GetOrgByOrgId, new SqlParameter("organisationId", id));
     }
 
     private const string GetOrgByReference = @"
@@ -166,8 +163,7 @@ FOR JSON PATH, WITHOUT_ARRAY_WRAPPER
 ";
     public async Task<Organisation> GetOrganisationByReferenceAsync(string reference)
     {
-        var result = await _connectionProvider.ExecuteQueryAsync<Organisation>(GetOrgByReference, new SqlParameter("organisationReference", reference));
-        return result;
+        return await _connectionProvider.ExecuteQueryAsync<Organisation>(GetOrgByReference, new SqlParameter("organisationReference", reference));
     }
 
     private const string GetOrgByName =  @"
@@ -185,8 +181,7 @@ FOR JSON PATH, WITHOUT_ARRAY_WRAPPER
         ";
     public async Task<Guid?> GetOrganisationIdByReferenceAsync(string reference)
     {
-        var orgid = await _connectionProvider.ExecuteScalarAsync<Guid?>(GetOrgIdByReference, new SqlParameter("organisationReference", reference));
-        return orgid;
+        return await _connectionProvider.ExecuteScalarAsync<Guid?>(GetOrgIdByReference, new SqlParameter("organisationReference", reference));
     }
     
     const string GetOrganisationsByReferencesSQL = @"
@@ -216,8 +211,7 @@ FOR JSON PATH, WITHOUT_ARRAY_WRAPPER
 
     public Organisation GetOrganisationById(Guid id)
     {
-        var result = _connectionProvider.ExecuteQuery<Organisation>(GetOrgByOrgId, new SqlParameter("organisationId", id));
-        return result;
+        return _connectionProvider.ExecuteQuery<Organisation>(GetOrgByOrgId, new SqlParameter("organisationId", id));
     }
 
     public async Task<Organisation> UpdateOrganisationAsync(Guid id, Organisation model, string tenantId)
@@ -253,7 +247,7 @@ FOR JSON PATH, WITHOUT_ARRAY_WRAPPER
 
             if (!string.IsNullOrEmpty(tenantId))
             {
-                await _repoReportingDataService.UpdateOrganisationAsync(id, json, tenantId);
+                await _reportingDataService.UpdateOrganisationAsync(id, json, tenantId);
             }
             return updatedOrganisation;
         }
@@ -285,7 +279,7 @@ FOR JSON PATH, WITHOUT_ARRAY_WRAPPER
         try
         {
             await _connectionProvider.ExecuteNonQueryStoredProcedureAsync(OrganisationReParentSP, new SqlParameter("organisationId", id), new SqlParameter("parentId", parentId));
-            await _repoReportingDataService.ReparentOrganisation(id, parentId);
+            await _reportingDataService.ReparentOrganisation(id, parentId);
             return true;
         }
         catch (Exception e)
@@ -304,8 +298,7 @@ FOR JSON PATH, WITHOUT_ARRAY_WRAPPER
 
     public async Task<Organisation> GetOrganisationByUserId(Guid userId)
     {
-        var result = await _connectionProvider.ExecuteQueryAsync<Organisation>(GetOrgByUserId, new SqlParameter("userId", userId));
-        return result;
+        return await _connectionProvider.ExecuteQueryAsync<Organisation>(GetOrgByUserId, new SqlParameter("userId", userId));
     }
 
     private const string GetOrgIdByUserId = @"
@@ -316,8 +309,7 @@ INNER JOIN [dbo].[Users] as u on u.OrganisationId = vwOG.OrganisationId and u.Us
 
     public async Task<Guid> GetOrganisationIdByUserId(Guid userId)
     {
-        var organisationId = await _connectionProvider.ExecuteScalarAsync<Guid>(GetOrgIdByUserId, new SqlParameter("userId", userId));
-        return organisationId;
+        return await _connectionProvider.ExecuteScalarAsync<Guid>(GetOrgIdByUserId, new SqlParameter("userId", userId));
     }
 
     private const string GetExistsOrgId = @"
@@ -353,8 +345,7 @@ FOR JSON PATH, WITHOUT_ARRAY_WRAPPER";
 
     public async Task<Organisation> GetOrganisationByNameAndTenant(string name, string tenantId)
     {
-        var result = await _noHierachyConnectionProvider.ExecuteQueryAsync<Organisation>(GetOrgByNameAndTenant, new SqlParameter("name", name), new SqlParameter("tenantId", tenantId));
-        return result;
+        return await _noHierachyConnectionProvider.ExecuteQueryAsync<Organisation>(GetOrgByNameAndTenant, new SqlParameter("name", name), new SqlParameter("tenantId", tenantId));
     }
 
     private const string GetOrgByDescriptionAndTenant =
@@ -367,8 +358,7 @@ FOR JSON PATH, WITHOUT_ARRAY_WRAPPER";
 
     public async Task<Organisation> GetOrganisationByDescriptionAndTenant(string description, string tenantId)
     {
-        var result = await _noHierachyConnectionProvider.ExecuteQueryAsync<Organisation>(GetOrgByDescriptionAndTenant, new SqlParameter("description", description), new SqlParameter("tenantId", tenantId));
-        return result;
+        return await _noHierachyConnectionProvider.ExecuteQueryAsync<Organisation>(GetOrgByDescriptionAndTenant, new SqlParameter("description", description), new SqlParameter("tenantId", tenantId));
     }
 
     private const string GetOrgsByDescriptionAndTenant =
@@ -381,8 +371,7 @@ FOR JSON PATH";
 
     public async Task<List<Organisation>> GetOrganisationsByDescriptionAndTenant(string description, string tenantId)
     {
-        var result = await _noHierachyConnectionProvider.ExecuteListQueryAsync<Organisation>(GetOrgsByDescriptionAndTenant, new SqlParameter("description", description), new SqlParameter("tenantId", tenantId));
-        return result;
+        return await _noHierachyConnectionProvider.ExecuteListQueryAsync<Organisation>(GetOrgsByDescriptionAndTenant, new SqlParameter("description", description), new SqlParameter("tenantId", tenantId));
     }
 
 }
