@@ -66,7 +66,7 @@ FOR JSON PATH, WITHOUT_ARRAY_WRAPPER
         
         public async Task<GroupType> GetGroupTypeById(Guid groupTypeId)
         {
-            return await _connectionProvider.ExecuteQueryAsync<Models.Structure.GroupType>(GetGroupTypeSQL, new[] {
+            return await _connectionProvider.ExecuteQueryAsync<GroupType>(GetGroupTypeSQL, new[] {
                 new SqlParameter("groupTypeId",groupTypeId)
             });
         }
@@ -82,13 +82,13 @@ FOR JSON PATH, WITHOUT_ARRAY_WRAPPER
                 return null;
             }
 
-            var group = allTypes.FirstOrDefault(x =>x!= null && x.Reference == reference);
-            if (group == null)
+            var groupType = allTypes.FirstOrDefault(x =>x!= null && x.Reference == reference);
+            if (groupType == null)
             {
-                group = allTypes.FirstOrDefault(x => x != null && x.SystemDefault);
+                groupType = allTypes.FirstOrDefault(x => x != null && x.SystemDefault);
             }
 
-            return group;
+            return groupType;
         }
 
         public async Task<GroupType> GetGroupTypeByIdAndOrg(Guid id, Guid organisationId)
@@ -102,13 +102,13 @@ FOR JSON PATH, WITHOUT_ARRAY_WRAPPER
                 return null;
             }
 
-            var group = allTypes.FirstOrDefault(x => x != null && x.GroupTypeId == id);
-            if (group == null)
+            var groupType = allTypes.FirstOrDefault(x => x != null && x.GroupTypeId == id);
+            if (groupType == null)
             {
-                group = allTypes.FirstOrDefault(x => x != null && x.SystemDefault);
+                groupType = allTypes.FirstOrDefault(x => x != null && x.SystemDefault);
             }
 
-            return group;
+            return groupType;
         }
     }
 }
