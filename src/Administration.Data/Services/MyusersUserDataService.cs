@@ -34,7 +34,7 @@ namespace Administration.Data.Services
             IRoleDataService roleDataService,
             IGroupTypeDataService groupTypeDataService) : base(log)
         {
-            this._applicationSettingsProvider = applicationSettingsProvider;
+            _applicationSettingsProvider = applicationSettingsProvider;
             _options = options;
 
             _roleDataService = roleDataService;
@@ -680,13 +680,13 @@ namespace Administration.Data.Services
             await CreateUpdateProfile(userId, "UserId2", reference, connStringMyusers);
             await CreateUpdateEfUserProfile(userId, firstNameValue, lastNameValue, extId, userId, connStringMyusers);
 
-            var emails = new List<Email>([new Email { EmailAddress = email, Verified = true, Primary = true }]);
+            var emails = new List<Email> { new Email { EmailAddress = email, Verified = true, Primary = true } };
             await CreateUpdateEfEmailAddresses(userId, emails, userId, connStringMyusers);
 
             string status = "";
             if (user.UserStatus != null)
             {
-                var userStatusName = user.UserStatus.Name ?? null;
+                var userStatusName = user.UserStatus.Name;
                 if (userStatusName != null)
                 {
                     status = userStatusName.FirstOrDefault(us => us.Value != null).Value;
@@ -741,7 +741,7 @@ namespace Administration.Data.Services
 
         private async Task<string> GetConnectionString(string db)
         {
-            var appConfigLabel = this._options.Value.AppConfigLabel;
+            var appConfigLabel = _options.Value.AppConfigLabel;
             var sqlConnectionString = "";
 
             if (db == MYUSERSDB)
