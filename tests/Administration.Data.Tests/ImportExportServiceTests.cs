@@ -160,8 +160,17 @@ public class ImportExportServiceTests
         var missingHeader = await Validate<UserRecord>(sheet => sheet.Column("G").Delete(), UserRow());
         _tenants.Setup(t => t.GetTenantLanguages(It.IsAny<Guid>())).ReturnsAsync([new LocalizationModel { Name = "en" }]);
         var noDefaultLanguage = await Validate<UserRecord>(null, UserRow());
+        var emptySheet = new MemoryStream();
+        using (var workbook = new XLWorkbook())
+        {
+            workbook.AddWorksheet("Users");
+            workbook.SaveAs(emptySheet);
+        }
+        emptySheet.Position = 0;
+        var noRows = await _service.ValidateImportRecordsFromStream<UserRecord>(emptySheet, TenantId, OrganisationId);
 
         Assert.StartsWith("Error: Spreadsheet not set up correctly.", Messages(Assert.Single(emptyHeader)).Single());
+        Assert.StartsWith("Error: Spreadsheet not set up correctly.", Messages(Assert.Single(noRows)).Single());
         Assert.Equal("Error: The Excel spreadsheet is missing the following expected headers: MainRole", Messages(Assert.Single(missingHeader)).Single());
         Assert.Equal("Error: At least one language must be set as default.", Messages(Assert.Single(noDefaultLanguage)).Single());
     }

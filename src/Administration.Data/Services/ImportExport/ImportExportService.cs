@@ -1173,6 +1173,11 @@ namespace Administration.Data.Services
                     }
                 }).Tables[0];
 
+                if (resultTable.Rows.Count == 0)
+                {
+                    return new DataTable();
+                }
+
                 var headerRow = resultTable.Rows[0];
                 var headers = new List<string>();
 
