@@ -141,7 +141,8 @@ public class ImportExportServiceTests
     [Fact]
     public async Task UserTemplateFilledWithTwoRowsValidatesIntoTwoRecords()
     {
-        var results = await Validate<UserRecord>(null, UserRow("Department(nl)", "Verkoop"), UserRow("Email", "bob@example.com"));
+        var results = await Validate<UserRecord>(sheet => (sheet.Cell("X1").Value, sheet.Cell("X3").Value) = ("GroupRole1", "Manager"),
+            UserRow("Department(nl)", "Verkoop"), UserRow("Email", "bob@example.com"));
 
         Assert.Equal(2, results.Count);
         var ann = results[0].ImportObject;
@@ -151,6 +152,7 @@ public class ImportExportServiceTests
         Assert.Equal(["Sales", "Verkoop"], Assert.Single(ann.CustomProperties).Value.Values);
         Assert.Equal(["Information: Email: A user with this email exists. This will update the existing user."], Messages(results[1]));
         Assert.NotNull(results[1].ImportObject.User);
+        Assert.Equal(_manager.RoleId, results[1].ImportObject.GroupRoleIdDictionary[_group]);
     }
 
     [Fact]
@@ -235,7 +237,7 @@ public class ImportExportServiceTests
         _users.Setup(u => u.CreateUser(It.Is<User>(user => user.Email == "ann@example.com"), "token", TenantId, false)).ReturnsAsync((User user, string _, string _, bool _) => user);
         _users.Setup(u => u.UpdateUser(bob.UserId, bob, TenantId, It.IsAny<Guid>())).ReturnsAsync(bob);
         _groups.Setup(g => g.CreateGroup(It.IsAny<Group>(), TenantId, Guid.Empty.ToString())).ReturnsAsync((Group group, string _, string _) => group);
-        var groupRoles = new Dictionary<Group, Guid?> { [_group] = null };
+        var groupRoles = new Dictionary<Group, Guid?> { [_group] = _manager.RoleId };
 
         var result = await _service.ImportRecords<IImportRecord>(
         [
@@ -251,8 +253,8 @@ public class ImportExportServiceTests
             "Error: Failed to create Cee Dee", "Success: Team A successfully imported"
         ], result.Messages.Select(m => m.MessageType + ": " + m.Message));
         var ann = Assert.IsType<User>(result.ImportedObjects[0]);
-        Assert.Equal((_learner.RoleId, _group), (ann.RoleId, Assert.Single(ann.Groups)));
-        Assert.Equal(_group, Assert.Single(bob.Groups));
+        Assert.Equal((_learner.RoleId, _group.GroupId, _manager.RoleId), (ann.RoleId, Assert.Single(ann.Groups).GroupId, ann.Groups[0].Role.RoleId));
+        Assert.Equal((_group.GroupId, _manager.RoleId), (Assert.Single(bob.Groups).GroupId, bob.Groups[0].Role.RoleId));
         var teamA = Assert.IsType<Group>(result.ImportedObjects[2]);
         Assert.Equal((_organisation.OrganisationId, new DateTime(2026, 1, 5)), (teamA.OrganisationId, teamA.StartDate.Value.Date));
     }

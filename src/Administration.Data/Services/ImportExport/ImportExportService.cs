@@ -1432,14 +1432,16 @@ namespace Administration.Data.Services
                     break;
 
                 var groupValue = dataRow[groupRef]?.ToString();
+                var groupRole = $"GroupRole{i}";
+                var roleValue = actualHeaders.Contains(groupRole) ? dataRow[groupRole]?.ToString() : null;
 
-                if (string.IsNullOrEmpty(groupValue))
+                if (string.IsNullOrEmpty(groupValue) && (!string.IsNullOrEmpty(roleValue) || !groupRoleDictionary.ContainsKey(missingGroupReferenceKey)))
                 {
-                    groupRoleDictionary[missingGroupReferenceKey] = null;
+                    groupRoleDictionary[missingGroupReferenceKey] = roleValue;
                 }
 
                 if (!string.IsNullOrEmpty(groupValue))
-                    groupRoleDictionary[groupValue] = null;
+                    groupRoleDictionary[groupValue] = roleValue;
 
 
                 i++;
@@ -1509,7 +1511,7 @@ namespace Administration.Data.Services
         }
         private async Task<User> ImportUserObject(UserRecord userImport, string tenantId, string authToken)
         {
-            var importGroups = userImport.GroupRoleIdDictionary.Select(x => x.Key).ToList();
+            var importGroups = userImport.GroupRoleIdDictionary.Select(x => new Group { GroupId = x.Key.GroupId, Role = x.Value.HasValue ? new Role { RoleId = x.Value.Value } : null }).ToList();
 
             //if user exists and is set to update
             if (userImport.User != null) {
