@@ -244,7 +244,7 @@ public class ImportExportServiceTests
             new UserRecord { Email = "ann@example.com", FirstName = En("Ann"), LastName = En("Smith"), RoleId = _learner.RoleId, GroupRoleIdDictionary = groupRoles },
             new UserRecord { Email = "bob@example.com", FirstName = En("Robert"), LastName = En(""), User = bob, GroupRoleIdDictionary = groupRoles },
             new UserRecord { Email = "cee@example.com", FirstName = En("Cee"), LastName = En("Dee") },
-            new GroupRecord { Name = En("Team A"), OrganisationId = _organisation.OrganisationId, StartDate = "2026-01-05" }
+            new GroupRecord { GroupIdentifier = "G7", Name = En("Team A"), OrganisationId = _organisation.OrganisationId, StartDate = "2026-01-05" }
         ], TenantId, "token");
 
         Assert.Equal(
@@ -256,7 +256,7 @@ public class ImportExportServiceTests
         Assert.Equal((_learner.RoleId, _group.GroupId, _manager.RoleId), (ann.RoleId, Assert.Single(ann.Groups).GroupId, ann.Groups[0].Role.RoleId));
         Assert.Equal((_group.GroupId, _manager.RoleId), (Assert.Single(bob.Groups).GroupId, bob.Groups[0].Role.RoleId));
         var teamA = Assert.IsType<Group>(result.ImportedObjects[2]);
-        Assert.Equal((_organisation.OrganisationId, new DateTime(2026, 1, 5)), (teamA.OrganisationId, teamA.StartDate.Value.Date));
+        Assert.Equal((_organisation.OrganisationId, "G7", new DateTime(2026, 1, 5)), (teamA.OrganisationId, teamA.SystemId, teamA.StartDate.Value.Date));
     }
 
     [Fact]

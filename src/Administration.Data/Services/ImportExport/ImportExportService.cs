@@ -1666,6 +1666,7 @@ namespace Administration.Data.Services
                 GroupTypeId = groupImport.GroupTypeId,
                 Name = groupImport.Name,
                 Description = groupImport.Description,
+                SystemId = groupImport.GroupIdentifier,
                 StartDate = string.IsNullOrEmpty(groupImport.StartDate) ? null : DateTimeOffset.Parse(groupImport.StartDate),
                 EndDate = string.IsNullOrEmpty(groupImport.EndDate) ? null : DateTimeOffset.Parse(groupImport.EndDate),
                 Archived = false,
