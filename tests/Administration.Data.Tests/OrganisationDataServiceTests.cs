@@ -78,6 +78,17 @@ public class OrganisationDataServiceTests
     }
 
     [Fact]
+    public async Task UpdateOrganisationAsyncTriesEachHandOnWhenOneFails()
+    {
+        _tenants.Setup(t => t.GetTenant(Guid.Parse(_tenantId))).ReturnsAsync(new Tenant { HasMyShowcase = true });
+        _myprogress.Setup(m => m.UpdateOrganisation(_organisationId, _created, _tenantId)).ThrowsAsync(new InvalidOperationException("myprogress is down"));
+
+        Assert.Same(_created, await _service.UpdateOrganisationAsync(_organisationId, _created, _tenantId));
+        _myusers.Verify(m => m.UpdateOrganisation(_organisationId, _created, _tenantId));
+        _reporting.Verify(r => r.UpdateOrganisationAsync(_organisationId, It.IsAny<string>(), _tenantId));
+    }
+
+    [Fact]
     public async Task CreateChildOrganisationGivesNullWhenNoOrganisationIsCreated()
     {
         _connectionProvider.Setup(c => c.ExecuteScalarStoredProcedureAsync<Guid?>("sp_OrganisationCreate", It.IsAny<SqlParameter[]>())).ReturnsAsync((Guid?)null);
