@@ -162,14 +162,7 @@ public class ImportExportServiceTests
         var missingHeader = await Validate<UserRecord>(sheet => sheet.Column("G").Delete(), UserRow());
         _tenants.Setup(t => t.GetTenantLanguages(It.IsAny<Guid>())).ReturnsAsync([new LocalizationModel { Name = "en" }]);
         var noDefaultLanguage = await Validate<UserRecord>(null, UserRow());
-        var emptySheet = new MemoryStream();
-        using (var workbook = new XLWorkbook())
-        {
-            workbook.AddWorksheet("Users");
-            workbook.SaveAs(emptySheet);
-        }
-        emptySheet.Position = 0;
-        var noRows = await _service.ValidateImportRecordsFromStream<UserRecord>(emptySheet, TenantId, OrganisationId);
+        var noRows = await Validate<UserRecord>(sheet => sheet.Clear());
 
         Assert.StartsWith("Error: Spreadsheet not set up correctly.", Messages(Assert.Single(emptyHeader)).Single());
         Assert.StartsWith("Error: Spreadsheet not set up correctly.", Messages(Assert.Single(noRows)).Single());
